@@ -1,0 +1,20 @@
+namespace RensaNex
+{
+    partial class ProjectInstaller
+    {
+        private System.ComponentModel.IContainer components;
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && (components != null))
+            {
+                components.Dispose();
+            }
+            base.Dispose(disposing);
+        }
+
+        private void InitializeComponent()
+        {
+        }
+    }
+}
