@@ -39,7 +39,8 @@ namespace ZenreRo
         private void SetupHL7Listeners()
         {
             ConfigurationManager.RefreshSection("appSettings");
-            var ports = ConfigurationManager.AppSettings["ports"];
+            // Opened again, since under Mono RefreshSection leaves the cached settings as they were.
+            var ports = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None).AppSettings.Settings["ports"]?.Value;
             if (string.IsNullOrEmpty(ports)) { ports = "9400"; }
             var portsToConnect = ports.Split(',');
             int port;
