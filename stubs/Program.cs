@@ -12,6 +12,7 @@ namespace Stubs
     public static class Program
     {
         public const string InterfaceAddress = "http://127.0.0.1:8701/Interface";
+        public const int SmtpPort = 25;
 
         static void Main(string[] args)
         {
@@ -31,6 +32,7 @@ namespace Stubs
             Directory.CreateDirectory(outputFolder);
             var standIns = new StandIns();
             standIns.Host(new InterfaceStandIn(outputFolder), typeof(IInterfaceStandIn), InterfaceAddress);
+            standIns.Add(new SmtpStandIn(outputFolder, SmtpPort));
             return standIns;
         }
 
@@ -51,7 +53,12 @@ namespace Stubs
 
         private class StandIns : IDisposable
         {
-            private readonly List<ICommunicationObject> _running = new List<ICommunicationObject>();
+            private readonly List<IDisposable> _running = new List<IDisposable>();
+
+            public void Add(IDisposable standIn)
+            {
+                _running.Add(standIn);
+            }
 
             public void Host(object service, Type contract, string address)
             {
@@ -66,7 +73,7 @@ namespace Stubs
 
             public void Dispose()
             {
-                _running.ForEach(r => r.Abort());
+                _running.ForEach(r => r.Dispose());
             }
         }
     }

@@ -1,7 +1,7 @@
 using System.IO;
 using System.Text;
 using System;
-using ZaltaTra.Interface;
+using ZenreRo.Interface;
 using System.Threading;
 using System.ServiceModel;
 using System.Linq;
@@ -693,12 +693,12 @@ namespace ZaltaTra
             finally
             {
                 // A faulted channel must be aborted, because Close would throw. An opened one is
-                // closed normally.
-                if (client.State == CommunicationState.Faulted)
+                // closed normally. A client whose constructor threw is null.
+                if (client?.State == CommunicationState.Faulted)
                 {
                     client.Abort();
                 }
-                else if (client.State == CommunicationState.Opened)
+                else if (client?.State == CommunicationState.Opened)
                 {
                     client.Close();
                 }
@@ -768,8 +768,13 @@ namespace ZaltaTra
             client.Port = 25;
             client.DeliveryMethod = SmtpDeliveryMethod.Network;
             client.UseDefaultCredentials = false;
-            // Compared case-sensitively, so only exactly "true" selects the QA host.
-            if (ConfigurationManager.AppSettings.Get("isQA") == "true")
+            // SmtpHost, when set, is the host. Otherwise isQA is compared case-sensitively, so only
+            // exactly "true" selects the QA host.
+            if (!string.IsNullOrEmpty(ConfigurationManager.AppSettings.Get("SmtpHost")))
+            {
+                client.Host = ConfigurationManager.AppSettings.Get("SmtpHost");
+            }
+            else if (ConfigurationManager.AppSettings.Get("isQA") == "true")
             {
                 client.Host = "192.168.28.4";
             }
