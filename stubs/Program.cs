@@ -13,6 +13,7 @@ namespace Stubs
     {
         public const string InterfaceAddress = "http://127.0.0.1:8701/Interface";
         public const int SmtpPort = 25;
+        public const string OutMessageServiceAddress = "http://127.0.0.1:8702/OutMessageService";
 
         static void Main(string[] args)
         {
@@ -33,6 +34,7 @@ namespace Stubs
             var standIns = new StandIns();
             standIns.Host(new InterfaceStandIn(outputFolder), typeof(IInterfaceStandIn), InterfaceAddress);
             standIns.Add(new SmtpStandIn(outputFolder, SmtpPort));
+            standIns.Host(new OutMessageStandIn(outputFolder), typeof(RensaNex.OutMessageService.IOutMessageService), OutMessageServiceAddress);
             return standIns;
         }
 
