@@ -14,6 +14,7 @@ namespace Stubs
         public const string InterfaceAddress = "http://127.0.0.1:8701/Interface";
         public const int SmtpPort = 25;
         public const string OutMessageServiceAddress = "http://127.0.0.1:8702/OutMessageService";
+        public const string PrintServerAddress = "http://127.0.0.1:8703/PrintServer";
 
         static void Main(string[] args)
         {
@@ -35,6 +36,7 @@ namespace Stubs
             standIns.Host(new InterfaceStandIn(outputFolder), typeof(IInterfaceStandIn), InterfaceAddress);
             standIns.Add(new SmtpStandIn(outputFolder, SmtpPort));
             standIns.Host(new OutMessageStandIn(outputFolder), typeof(RensaNex.OutMessageService.IOutMessageService), OutMessageServiceAddress);
+            standIns.Host(new PrintServerStandIn(outputFolder), typeof(PrintService.PrintServer.IPrintService), PrintServerAddress);
             return standIns;
         }
 

@@ -144,7 +144,6 @@ namespace RensaNex.Tests
         [Fact]
         public void Ftp_ftps_and_sftp_deliver_to_folder_path_and_file()
         {
-            ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, errors) => true;
             var name = Guid.NewGuid().ToString("N");
             Directory.CreateDirectory(Path.Combine(FtpRoot, "out", "a"));
             foreach (var (method, port) in new[] { ("ftp", 2121), ("ftps", 2990), ("sftp", 2222) })

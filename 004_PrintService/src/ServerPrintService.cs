@@ -138,7 +138,7 @@ namespace PrintService {
             //combine where to save
             var fileName = printJob.ExportFileName;
             if (!string.IsNullOrEmpty(folderName))
-                fileName = $@"{folderName}\{fileName}";
+                fileName = Path.Combine(folderName, fileName);
             var baseFolder = Path.GetFullPath(string.IsNullOrEmpty(folderName) ? "." : folderName);
             if (!baseFolder.EndsWith(Path.DirectorySeparatorChar.ToString()))
                 baseFolder += Path.DirectorySeparatorChar;
@@ -179,7 +179,8 @@ namespace PrintService {
             string fileName = $"{path}{printJob.ExportFileName}";
 
             if (useSSH == "true") {//if SSH is enabled we should use SFTP as per requirement, but SFTP is not FTPS
-
+                if (!Lib.FTP.FtpUpload("sftp", host, string.IsNullOrEmpty(port) ? (int?)null : int.Parse(port), username, password, fileName, printJob.FileData, out response))
+                    EventLog.WriteEntry("PrinterService", $"Unable to upload {fileName} by SFTP: {response}", EventLogEntryType.Error);
             }
             else {//just handle FTP standard
                 //Get the object used to communicate with the server.
