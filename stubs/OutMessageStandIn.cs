@@ -23,13 +23,14 @@ namespace Stubs
         {
             if (!File.Exists(file))
                 return new OutMessageStore();
-            using (var stream = File.OpenRead(file))
+            using (var stream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 return (OutMessageStore)new DataContractSerializer(typeof(OutMessageStore)).ReadObject(stream);
         }
 
         public void Save(string file)
         {
-            using (var stream = File.Create(file))
+            // Others may read the file meanwhile.
+            using (var stream = new FileStream(file, FileMode.Create, FileAccess.Write, FileShare.Read))
                 new DataContractSerializer(typeof(OutMessageStore)).WriteObject(stream, this);
         }
     }

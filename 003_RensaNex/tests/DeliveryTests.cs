@@ -58,7 +58,7 @@ namespace RensaNex.Tests
             {
                 return OutMessageStore.Load(Path.Combine(_received, "OutMessages.xml")).Messages.Single(m => m.ID == id);
             }
-            catch (Exception ex) when (ex is IOException || ex is System.Runtime.Serialization.SerializationException)
+            catch (Exception ex) when (ex is IOException || ex is System.Xml.XmlException || ex is System.Runtime.Serialization.SerializationException)
             {
                 return null;
             }
