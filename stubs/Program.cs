@@ -41,9 +41,9 @@ namespace Stubs
         }
 
         /// <summary>
-        /// Writes one received item as a new file in the output folder and returns its path.
+        /// Writes one received item as a new file in the output folder.
         /// </summary>
-        public static string Save(string outputFolder, string name, byte[] content)
+        public static void Save(string outputFolder, string name, byte[] content)
         {
             lock (typeof(Program))
             {
@@ -51,7 +51,6 @@ namespace Stubs
                 for (var n = 1; File.Exists(path); n++)
                     path = Path.Combine(outputFolder, $"{name}-{DateTime.Now:yyyyMMddHHmmssfff}-{n}");
                 File.WriteAllBytes(path, content);
-                return path;
             }
         }
 
