@@ -1,28 +1,23 @@
 using System.ServiceModel.Web;
 using System.ServiceProcess;
 
-namespace PrintService
-{
+namespace PrintService {
     /// <summary>
     /// Hosts the JSON web service of ClientPrintService (address and binding in the config).
     /// </summary>
-    public class PrintServiceHost : ServiceBase
-    {
+    public class PrintServiceHost : ServiceBase {
         private WebServiceHost _host;
 
-        public PrintServiceHost()
-        {
+        public PrintServiceHost() {
             ServiceName = "PrintServiceHost";
         }
 
-        protected override void OnStart(string[] args)
-        {
+        protected override void OnStart(string[] args) {
             _host = new WebServiceHost(typeof(ClientPrintService));
             _host.Open();
         }
 
-        protected override void OnStop()
-        {
+        protected override void OnStop() {
             _host.Close();
         }
     }

@@ -1,20 +1,16 @@
 using System.ServiceProcess;
 using System.Threading;
 
-namespace PrintService
-{
+namespace PrintService {
     /// <summary>
     /// Polls the print server for jobs (ServerPrintService) on a background thread.
     /// </summary>
-    public class PrinterService : ServiceBase
-    {
-        public PrinterService()
-        {
+    public class PrinterService : ServiceBase {
+        public PrinterService() {
             ServiceName = "PrinterService";
         }
 
-        protected override void OnStart(string[] args)
-        {
+        protected override void OnStart(string[] args) {
             new Thread(new ServerPrintService().Run) { IsBackground = true }.Start();
         }
     }

@@ -1,14 +1,10 @@
 using System.ServiceProcess;
 
-namespace PrintService
-{
-    static class Program
-    {
-        static void Main()
-        {
+namespace PrintService {
+    static class Program {
+        static void Main() {
             ServiceBase[] ServicesToRun;
-            ServicesToRun = new ServiceBase[]
-            {
+            ServicesToRun = new ServiceBase[] {
                 new PrintServiceHost(),
                 new PrinterService()
             };
