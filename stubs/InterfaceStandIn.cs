@@ -40,7 +40,7 @@ namespace Stubs
 
         public int CCDUpload(string message)
         {
-            Save("CCDUpload", Encoding.ASCII.GetBytes(message));
+            Save("CCDUpload", Encoding.UTF8.GetBytes(message));
             return 0;
         }
 
