@@ -504,11 +504,9 @@ namespace ZaltaTra
                     _isFailedState = true;
                 }
             }
-            // Ages are checked at most once per day. Today (midnight) is compared with the full
-            // time of the last check. A check at 09:00 on one day gives 15 hours at the next
-            // midnight, so Days is 0 and the check is skipped. The scan runs again once Today is
-            // at least 24 hours past it.
-            if (_lastAgeCheck != null && DateTime.Today.Subtract(_lastAgeCheck.Value).Days < 1)
+            // Ages are checked at most once per day: the scan runs again on the first call of a
+            // later day than the last check's.
+            if (_lastAgeCheck != null && DateTime.Today.Subtract(_lastAgeCheck.Value.Date).Days < 1)
             {
                 return;
             }
@@ -541,7 +539,14 @@ namespace ZaltaTra
                                     System.IO.Directory.CreateDirectory(this.Path + "\\" + this.ArchivePath);
                                 }
                                 WriteToLogFile(string.Format("Moving file {0} to {1} Created:{2}", fi.Name, this.ArchivePath, fi.CreationTime));
-                                fi.MoveTo(this.Path + "\\" + this.ArchivePath.TrimStart(new char[] { '\\' }) + "\\" + fi.Name);
+                                string archiveFile = this.Path + "\\" + this.ArchivePath.TrimStart(new char[] { '\\' }) + "\\" + fi.Name;
+                                // An archived file of the same name is kept: this one gets a
+                                // timestamp added, as failed files do.
+                                if (File.Exists(archiveFile))
+                                {
+                                    archiveFile += "." + DateTime.Now.ToString("yyyyMMddHHmmss");
+                                }
+                                fi.MoveTo(archiveFile);
                             }
                         }
                         else if (this.DeleteAge != null)
@@ -555,8 +560,9 @@ namespace ZaltaTra
                     }
                 }
                 // Files in the archive keep their creation time, so DeleteAge counts from
-                // creation, not from when the file was archived.
-                if (this.ArchiveAge != null && this.DeleteAge != null)
+                // creation, not from when the file was archived. Until a file is archived there
+                // is no archive folder to clean up.
+                if (this.ArchiveAge != null && this.DeleteAge != null && System.IO.Directory.Exists(this.Path + "\\" + this.ArchivePath.TrimStart(new char[] { '\\' })))
                 {//check the archive folder and clean up old files
                     DirectoryInfo archiveDir = new DirectoryInfo(this.Path + "\\" + this.ArchivePath.TrimStart(new char[] { '\\' }));
                     foreach (System.IO.FileInfo fi in archiveDir.GetFiles())
@@ -665,8 +671,8 @@ namespace ZaltaTra
 
                 if (String.IsNullOrEmpty(uploadType))
                 {
-                    string file = Encoding.ASCII.GetString(bytes);
-                    // Without an upload type, the bytes are decoded as ASCII text and sent as a
+                    string file = Encoding.UTF8.GetString(bytes);
+                    // Without an upload type, the bytes are decoded as UTF-8 text and sent as a
                     // CCD upload. A service return of 0 counts as success, and any other value is
                     // a failure with a null error.
                     success = client.CCDUpload(file) == 0;
@@ -782,7 +788,11 @@ namespace ZaltaTra
             {
                 client.Host = "192.168.228.21";
             }
-            client.Send(mail);
+            using (mail)
+            using (client)
+            {
+                client.Send(mail);
+            }
         }
 
         private bool ShouldSend(EmailTriggerEvents e)

@@ -68,7 +68,8 @@ namespace ZaltaTra.Tests
         private FileStream Hold(string folder, string name)
         {
             var writer = new FileStream(Path.Combine(_root, name), FileMode.Create, FileAccess.Write, FileShare.None);
-            writer.Write(new byte[] { (byte)'<', (byte)'a', (byte)'/', (byte)'>' }, 0, 4);
+            var text = System.Text.Encoding.UTF8.GetBytes("<a>é</a>");
+            writer.Write(text, 0, text.Length);
             writer.Flush();
             File.Move(Path.Combine(_root, name), Path.Combine(folder, name));
             return writer;
@@ -93,7 +94,7 @@ namespace ZaltaTra.Tests
             Drop(pdf, "b.pdf", "%PDF");
 
             Assert.True(Support.WaitFor(() => Support.Files(_received).Length == 2 && !File.Exists(Path.Combine(ccd, "a.xml"))));
-            Assert.Equal("<a/>", Support.Files(_received, "CCDUpload-Interface_ccd").Single());
+            Assert.Equal("<a>é</a>", Support.Files(_received, "CCDUpload-Interface_ccd").Single());
             Assert.Equal("%PDF", Support.Files(_received, "GenericFileUpload-4-Interface_pdf").Single());
             Assert.True(File.Exists(Path.Combine(pdf, "b.pdf")));
             Assert.Contains($"Deleted {Path.Combine(ccd, "a.xml")} after uploading", File.ReadAllText(ccd + ".log"));
@@ -126,22 +127,25 @@ namespace ZaltaTra.Tests
             var archived = Folder("archived");
             var deleted = Folder("deleted");
             var quiet = Folder("quiet");
+            var fresh = Folder("fresh");
             Folder("archived/old");
-            foreach (var (folder, name, days) in new[] { (archived, "a3", 3), (archived, "a0", 0), (archived, "old/a9", 9), (archived, "old/a4", 4), (deleted, "d3", 3), (deleted, "d1", 1) })
+            foreach (var (folder, name, days) in new[] { (archived, "a3", 3), (archived, "a0", 0), (archived, "old/a9", 9), (archived, "old/a4", 4), (archived, "old/a3", 1), (deleted, "d3", 3), (deleted, "d1", 1) })
             {
                 File.WriteAllText(Path.Combine(folder, name), name);
                 File.SetLastWriteTime(Path.Combine(folder, name), DateTime.Now.AddDays(-days));
             }
             Start(Dir("archived", "ArchivePath=\"old\" ArchiveAge=\"2\" DeleteAge=\"5\""),
                 Dir("deleted", "DeleteAge=\"2\""),
-                Dir("quiet", $"Destination=\"{Url}?quiet\" NoFileAlertTime=\"0\" EmailTriggers=\"NoNewFiles\" EmailAddresses=\"ops@example.com\""));
+                Dir("quiet", $"Destination=\"{Url}?quiet\" NoFileAlertTime=\"0\" EmailTriggers=\"NoNewFiles\" EmailAddresses=\"ops@example.com\""),
+                Dir("fresh", "ArchivePath=\"old\" ArchiveAge=\"2\" DeleteAge=\"5\""));
 
             Assert.Contains("No files received since", Mails(1).Single());
             Assert.Equal(new[] { "a0" }, System.IO.Directory.GetFiles(archived).Select(Path.GetFileName));
-            Assert.Equal(new[] { "a3", "a4" }, System.IO.Directory.GetFiles(Path.Combine(archived, "old")).Select(Path.GetFileName).OrderBy(f => f));
+            Assert.Matches(@"^a3 a3\.\d{14} a4$", string.Join(" ", System.IO.Directory.GetFiles(Path.Combine(archived, "old")).Select(Path.GetFileName).OrderBy(f => f)));
             Assert.Equal(new[] { "d1" }, System.IO.Directory.GetFiles(deleted).Select(Path.GetFileName));
             Thread.Sleep(1000);
             Assert.Single(Support.Files(_received, "Mail"));
+            Assert.DoesNotContain(fresh, Support.EventLogText(_events));
 
             Drop(quiet, "q.txt", "q");
             Assert.Contains("returns the service to a non-failed state", Mails(2).Last());
