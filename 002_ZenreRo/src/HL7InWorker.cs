@@ -104,11 +104,12 @@ namespace ZenreRo
         public HL7 ProcessMessage(string demoOutStr)
         {
             var hl7 = new HL7();
+            string facilityCode = null;
             try
             {
                 if (hl7.Import(demoOutStr))
                 {
-                    var facilityCode = _hl7Listener.CodeFieldSequence == 0 ? "" : hl7.Get("MSH", _hl7Listener.CodeFieldSequence);
+                    facilityCode = _hl7Listener.CodeFieldSequence == 0 ? "" : hl7.Get("MSH", _hl7Listener.CodeFieldSequence);
                     var connections = ConfigurationManager.AppSettings["facilityMappings"];
                     var subCodeValue = ConfigurationManager.AppSettings["subCodeValue"];
                     var subCodeSegment = ConfigurationManager.AppSettings["subCodeSegment"];
@@ -200,6 +201,10 @@ namespace ZenreRo
             }
             catch (Exception ex){
                 _hl7Listener.WriteEntry(ex.Message + ex.StackTrace, System.Diagnostics.EventLogEntryType.Error);
+                if (_client != null)
+                {
+                    _hl7Listener.WriteDeadLetter(DateTime.Now, hl7.MessageType, _client.Client.RemoteEndPoint.ToString(), hl7.Get("MSH", 9), facilityCode, _hl7Listener.Port, demoOutStr, ex);
+                }
             }
             return hl7;
         }

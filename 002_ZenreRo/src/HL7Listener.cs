@@ -15,6 +15,7 @@ namespace ZenreRo
         private bool _continue;
         private TcpListener _tcpListener;
         public List<HL7InWorker> Workers;
+        private readonly object _workersLock = new object();
 
         private StreamWriter _logs;
         private StreamWriter _deadLetters;
@@ -58,6 +59,7 @@ namespace ZenreRo
             catch (Exception ex)
             {
                 WriteEntry("Unable to listen to Port " + Port + " " + ex.Message, System.Diagnostics.EventLogEntryType.Error);
+                CloseLog();
                 return;
             }
 
@@ -76,8 +78,12 @@ namespace ZenreRo
                     var hl7In = new HL7InWorker(client, this);
                     hl7In.Disconnected += worker_Disconnected;
                     var listenerThread = new Thread(hl7In.Connected);
-                    listenerThread.Start();
-                    Workers.Add(hl7In);
+                    // Held until the worker is added, so that its removal cannot come first.
+                    lock (_workersLock)
+                    {
+                        listenerThread.Start();
+                        Workers.Add(hl7In);
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -88,7 +94,10 @@ namespace ZenreRo
 
         private void worker_Disconnected(object sender, EventArgs e)
         {
-            Workers.Remove((HL7InWorker) sender);
+            lock (_workersLock)
+            {
+                Workers.Remove((HL7InWorker) sender);
+            }
         }
 
         public void WriteEntry(string msg, EventLogEntryType type)
@@ -130,12 +139,18 @@ namespace ZenreRo
                 WriteEntry("Stopping", System.Diagnostics.EventLogEntryType.Information);
                 _continue = false;
                 _tcpListener?.Stop();
-                Workers?.ForEach(w => w.Stop());
-                CloseLog();
+                lock (_workersLock)
+                {
+                    Workers?.ForEach(w => w.Stop());
+                }
             }
             catch (Exception ex)
             {
                 WriteEntry("Error while stopping service: " + ex.Message, System.Diagnostics.EventLogEntryType.Error);
+            }
+            finally
+            {
+                CloseLog();
             }
         }
     }

@@ -28,12 +28,22 @@ namespace ZenreRo
             Timer.Elapsed += _timer_Elapsed;
             Timer.AutoReset = true;
             Timer.Start();
-            SetupHL7Listeners();
+            lock (Hl7Listeners)
+            {
+                SetupHL7Listeners();
+            }
         }
 
         private void _timer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            SetupHL7Listeners();
+            lock (Hl7Listeners)
+            {
+                // A pass that was already due when the service stopped starts nothing.
+                if (Timer.Enabled)
+                {
+                    SetupHL7Listeners();
+                }
+            }
         }
 
         private void SetupHL7Listeners()
@@ -51,7 +61,19 @@ namespace ZenreRo
                     Log("Starting HL7 Listener for port " + port);
                     var listener = new HL7Listener(port, 3);
                     Hl7Listeners[port] = listener;
-                    var listenerThread = new Thread(listener.Run);
+                    // Run returns when the port cannot be bound (or at stop): the port is dropped, so
+                    // that a later pass tries it again.
+                    var listenerThread = new Thread(() =>
+                    {
+                        listener.Run();
+                        lock (Hl7Listeners)
+                        {
+                            if (Hl7Listeners.TryGetValue(listener.Port, out var current) && current == listener)
+                            {
+                                Hl7Listeners.Remove(listener.Port);
+                            }
+                        }
+                    });
                     listenerThread.Start();
                 }
             }
@@ -59,9 +81,13 @@ namespace ZenreRo
 
         protected override void OnStop()
         {
-            foreach (var l in Hl7Listeners)
+            lock (Hl7Listeners)
             {
-                l.Value.Stop();
+                Timer.Stop();
+                foreach (var l in Hl7Listeners)
+                {
+                    l.Value.Stop();
+                }
             }
         }
 

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
@@ -120,6 +121,9 @@ namespace ZenreRo.Tests
 
             Send(9414, Message("FAC9", "CTL5"));
             Send(9414, Message("FAC1", "CTL6"));
+            Support.SetAppSettings("ports", "9414", "logLocation", _logs, "facilityMappings", "FAC1|http://127.0.0.1:8799/Closed",
+                "subCodeSegment", "PV1", "subCodeFieldSequence", "x", "subCodeValue", "A");
+            Assert.Contains("MSA|AA|CTL7", Send(9414, Message("FAC1", "CTL7")));
 
             Support.Stop(_service);
             var letters = File.ReadAllText(Path.Combine(_logs, "deadLetters-9414.txt"));
@@ -129,16 +133,22 @@ namespace ZenreRo.Tests
             Assert.Contains("Unable to deliver message with id: CTL5 type: ADT^A01", log);
             Assert.Contains("facilityCode: FAC9 port:9414", log);
             Assert.Matches("id: CTL6 .*\\s+\t Exception: ", log);
+            Assert.Matches("id: CTL7 .*\\s+\t Exception: Input string", log);
         }
 
         [Fact]
         public void Refresh_picks_up_added_port_and_stop_ends_listeners_and_workers()
         {
+            var events = Support.NewEventLog();
+            var busy = new TcpListener(IPAddress.Loopback, 9416);
+            busy.Start();
             Start(9415);
             using (var open = Connect(9415))
             {
                 Support.EditAppSettings("ports", "9415,9416", "logLocation", _logs);
                 _service.Timer.Interval = 100;
+                Assert.True(Support.WaitFor(() => Support.EventLogText(events).Contains("Unable to listen to Port 9416")));
+                busy.Stop();
                 Assert.Contains("MSA|AA|CTL8", Send(9416, Message("FAC1", "CTL8")));
 
                 Support.Stop(_service);
