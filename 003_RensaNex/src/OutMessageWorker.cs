@@ -210,9 +210,9 @@ namespace RensaNex
                             {
                                 string msgResult;
                                 DateTime uploadTime;
-                                // GroupID may be null, so after one failure with no group, every
-                                // destination without a group is skipped for the rest of the run.
-                                if (failedDestinationGroups.Contains(dest.GroupID))
+                                // A destination without a group shares no group with another, so
+                                // only its own failure (inactiveDestinations) skips it.
+                                if (dest.GroupID.HasValue && failedDestinationGroups.Contains(dest.GroupID))
                                 {
                                     string groupID = dest.GroupID.HasValue ? dest.GroupID.Value.ToString() : "NULL";
                                     Log($"Skipping OutMessageID:{msg.OutMessageID} because of failed destination group {groupID}", 2);
@@ -537,11 +537,11 @@ namespace RensaNex
             if (match.Success)
             {
                 // Every placeholder in the name is replaced using the format of the first match.
-                // With no format, the time uses the current culture's default ToString.
+                // With no format, the time is written as yyyyMMddHHmmss.
                 if (match.Groups[@"dateFormat"] != null && !string.IsNullOrEmpty(match.Groups[@"dateFormat"].Value))
                     newFileName = Regex.Replace(fileName, pattern, uploadTime.ToString(match.Groups[@"dateFormat"].Value));
                 else
-                    newFileName = Regex.Replace(fileName, pattern, uploadTime.ToString());
+                    newFileName = Regex.Replace(fileName, pattern, uploadTime.ToString("yyyyMMddHHmmss"));
 
                 return true;
             }
@@ -646,9 +646,9 @@ namespace RensaNex
                             var outDest = GetDestination(dc, msg.Destination, out shouldProcess);
                             if (outDest != null)
                             {
-                                // Compared case-sensitively, unlike the lower-cased switch in
-                                // SendOutMessage. Only shared folders get a full path here.
-                                if (outDest.Method == "SharedFolder")
+                                // Compared case-insensitively, as in SendOutMessage. Only shared
+                                // folders get a full path here.
+                                if ((outDest.Method ?? "").ToLower() == "sharedfolder")
                                     fileName = BuildSharedFolderPath(outDest, msg.Path, fileName);
                             }
                         }

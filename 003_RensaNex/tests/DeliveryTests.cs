@@ -134,11 +134,13 @@ namespace RensaNex.Tests
                 File.WriteAllText(Path.Combine(_share, $"r_{start.AddSeconds(s):HHmmss}.txt"), "taken");
             Destination("share", "sharedfolder", _share);
             Message(1, "share", "r_[U:HHmmss].txt", "R");
+            Message(2, "share", "n_[U].txt", "N");
             Run();
 
             var sent = Sent(1).Sent.Value;
             Assert.True(sent >= start.AddSeconds(9));
             Assert.Equal("R", File.ReadAllText(Path.Combine(_share, $"r_{sent:HHmmss}.txt")));
+            Assert.Equal("N", File.ReadAllText(Path.Combine(_share, $"n_{Sent(2).Sent:yyyyMMddHHmmss}.txt")));
         }
 
         [Fact]
@@ -187,7 +189,9 @@ namespace RensaNex.Tests
             Destination("reject", "hl7lto", server: "127.0.0.1", port: 9431, group: 5);
             Destination("sameGroup", "hl7lto", server: "127.0.0.1", port: 9431, group: 5);
             Destination("paused", "sharedfolder", _share).StatusID = 1;
-            Destination("share", "sharedfolder", _share, group: 6);
+            Destination("share", "sharedfolder", _share);
+            Destination("alone", "hl7lto", server: "127.0.0.1", port: 9431);
+            Message(0, "alone", null, "MSH|^~\\&|A|B|C|D|1||ORU^R01|REJECT0|P|2.3\r");
             Message(1, "reject", null, "MSH|^~\\&|A|B|C|D|1||ORU^R01|REJECT|P|2.3\r");
             Message(2, "reject", null, "MSH|^~\\&|A|B|C|D|1||ORU^R01|M2|P|2.3\r");
             Message(3, "sameGroup", null, "MSH|^~\\&|A|B|C|D|1||ORU^R01|M3|P|2.3\r");
@@ -201,7 +205,7 @@ namespace RensaNex.Tests
             Assert.Null(failed.Sent);
             Assert.Equal(1, failed.StatusID);
             Assert.All(new[] { 2, 3, 4 }, id => Assert.True(Stored(id).Sent == null && Stored(id).ReturnMessage == null));
-            Assert.Single(_hl7);
+            Assert.Equal(2, _hl7.Count);
         }
     }
 }
