@@ -78,6 +78,7 @@ namespace PrintService {
             }
             catch (Exception ex) {
                 EventLog.WriteEntry("PrintServiceHost", ex.Message + ex.StackTrace);
+                return -1;
             }
             return 0;
         }
@@ -110,6 +111,7 @@ namespace PrintService {
                         EventLogEntryType.Error);
                 }
             }
+            process.Dispose();
 
             for (int i = 0; i < 20; i++) {
                 if (File.Exists(path)) {

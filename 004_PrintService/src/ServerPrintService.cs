@@ -78,9 +78,17 @@ namespace PrintService {
 
                     } while (printJob != null);
                 }
+                catch (Exception ex) {
+                    EventLog.WriteEntry("PrinterService", $"Unable to process print job {printJob?.PrintJobID}. " +
+                        $"Exception:\n{ex.Message}\n{ex.StackTrace}",
+                        EventLogEntryType.Error);
+                }
                 finally {
                     if (client != null && client.State != CommunicationState.Faulted) {
                         client.Close();
+                    }
+                    else if (client != null) {
+                        client.Abort();
                     }
                     client = null;
                 }
@@ -191,13 +199,15 @@ namespace PrintService {
 
                 byte[] fileContents = printJob.FileData;
                 request.ContentLength = fileContents.Length;
-                Stream requestStream = request.GetRequestStream();
-                requestStream.Write(fileContents, 0, fileContents.Length);
-                requestStream.Close();
+                using (Stream requestStream = request.GetRequestStream()) {
+                    requestStream.Write(fileContents, 0, fileContents.Length);
+                    requestStream.Close();
+                }
 
-                FtpWebResponse responseFtp = (FtpWebResponse)request.GetResponse();
-                response = responseFtp.StatusDescription;
-                responseFtp.Close();
+                using (FtpWebResponse responseFtp = (FtpWebResponse)request.GetResponse()) {
+                    response = responseFtp.StatusDescription;
+                    responseFtp.Close();
+                }
             }
 
             return response;
@@ -216,8 +226,8 @@ namespace PrintService {
                     REFRESH_TIME = 600000;
                 }
 
-                _ignorePrinters = ignoreprinters.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
-                _ignorePrintersContaining = ignoreprinterscontaining.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+                _ignorePrinters = (ignoreprinters ?? "").Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+                _ignorePrintersContaining = (ignoreprinterscontaining ?? "").Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
             }
             catch {
                 REFRESH_TIME = 600000;

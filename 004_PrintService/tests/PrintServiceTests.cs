@@ -49,7 +49,13 @@ namespace PrintService.Tests
             var config = XDocument.Load(Path.Combine(bin, "PrintService.exe.config"));
             var settings = new[] { "PdfReaderPath", Path.Combine(bin, "pdfreader"), "PrintQueueRefreshSec", "1" }.Concat(keysAndValues).ToArray();
             for (var i = 0; i < settings.Length; i += 2)
-                config.Root.Element("appSettings").Elements().Single(e => (string)e.Attribute("key") == settings[i]).SetAttributeValue("value", settings[i + 1]);
+            {
+                var setting = config.Root.Element("appSettings").Elements().Single(e => (string)e.Attribute("key") == settings[i]);
+                if (settings[i + 1] == null)
+                    setting.Remove();
+                else
+                    setting.SetAttributeValue("value", settings[i + 1]);
+            }
             config.Save(Path.Combine(_folder, "PrintService.exe.config"));
 
             var start = new ProcessStartInfo("mono-service", $"--debug -l:service.lock -n:{service} PrintService.exe") { WorkingDirectory = _folder, UseShellExecute = false };
@@ -100,11 +106,13 @@ namespace PrintService.Tests
         }
 
         [Fact]
-        public void Poll_prints_each_queued_job_on_its_printer_and_polls_again()
+        public void Poll_prints_each_queued_job_on_its_printer_and_polls_again_after_a_failed_export()
         {
+            Queue("Export", "x.pdf", "%PDF x");
             Queue("", "a.pdf", "%PDF a");
             Queue("Back", "b.pdf", "%PDF b");
-            Start("PrinterService", "Printers", "Front,Back", "NumCopies", "2");
+            // No exports folder: the export fails. Without IgnorePrinters the refresh time stays.
+            Start("PrinterService", "Printers", "Front,Back", "NumCopies", "2", "IgnorePrinters", null, "IgnorePrintersContaining", null);
 
             Assert.Equal(new[] { "%PDF a", "%PDF a" }, Spooled("Front", 2));
             Assert.Equal(new[] { "%PDF b", "%PDF b" }, Spooled("Back", 2));
