@@ -562,10 +562,10 @@ namespace ZaltaTra
                 // Files in the archive keep their creation time, so DeleteAge counts from
                 // creation, not from when the file was archived. Until a file is archived there
                 // is no archive folder to clean up.
-                if (this.ArchiveAge != null && this.DeleteAge != null && System.IO.Directory.Exists(this.Path + "\\" + this.ArchivePath.TrimStart(new char[] { '\\' })))
+                if (this.ArchiveAge != null && this.DeleteAge != null)
                 {//check the archive folder and clean up old files
                     DirectoryInfo archiveDir = new DirectoryInfo(this.Path + "\\" + this.ArchivePath.TrimStart(new char[] { '\\' }));
-                    foreach (System.IO.FileInfo fi in archiveDir.GetFiles())
+                    foreach (System.IO.FileInfo fi in archiveDir.Exists ? archiveDir.GetFiles() : new System.IO.FileInfo[0])
                     {
                         //don't touch the logfile
                         if (fi.FullName != this.LogFileName)

@@ -214,8 +214,7 @@ namespace RensaNex
                                 // only its own failure (inactiveDestinations) skips it.
                                 if (dest.GroupID.HasValue && failedDestinationGroups.Contains(dest.GroupID))
                                 {
-                                    string groupID = dest.GroupID.HasValue ? dest.GroupID.Value.ToString() : "NULL";
-                                    Log($"Skipping OutMessageID:{msg.OutMessageID} because of failed destination group {groupID}", 2);
+                                    Log($"Skipping OutMessageID:{msg.OutMessageID} because of failed destination group {dest.GroupID.Value}", 2);
                                     continue;
                                 }
                                 else if (SendOutMessage(dc, dest, msg.OutMessageID, msg.Text, msg.Raw, msg.Path, msg.FileName, msg.Parameters, cancellationToken, out msgResult, out uploadTime))

@@ -201,12 +201,10 @@ namespace PrintService {
                 request.ContentLength = fileContents.Length;
                 using (Stream requestStream = request.GetRequestStream()) {
                     requestStream.Write(fileContents, 0, fileContents.Length);
-                    requestStream.Close();
                 }
 
                 using (FtpWebResponse responseFtp = (FtpWebResponse)request.GetResponse()) {
                     response = responseFtp.StatusDescription;
-                    responseFtp.Close();
                 }
             }
 
