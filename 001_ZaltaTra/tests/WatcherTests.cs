@@ -148,7 +148,7 @@ namespace ZaltaTra.Tests
             Assert.DoesNotContain(fresh, Support.EventLogText(_events));
 
             Drop(quiet, "q.txt", "q");
-            Assert.Contains("returns the service to a non-failed state", Mails(2).Last());
+            Assert.Contains("returns the service to a non-failed state", Mails(2)[1]);
         }
 
         [Fact]
