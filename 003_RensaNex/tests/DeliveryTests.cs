@@ -58,7 +58,9 @@ namespace RensaNex.Tests
             {
                 return OutMessageStore.Load(Path.Combine(_received, "OutMessages.xml")).Messages.Single(m => m.ID == id);
             }
-            catch (Exception ex) when (ex is IOException || ex is System.Xml.XmlException || ex is System.Runtime.Serialization.SerializationException)
+            // A read while the stand-in rewrites the file fails; under Mono the serializer's
+            // reflection may wrap that failure in a TargetInvocationException.
+            catch (Exception ex) when (ex is IOException || ex is System.Xml.XmlException || ex is System.Runtime.Serialization.SerializationException || ex is System.Reflection.TargetInvocationException)
             {
                 return null;
             }
@@ -66,9 +68,10 @@ namespace RensaNex.Tests
 
         private OutgoingMessage Sent(int id)
         {
-            Assert.True(Support.WaitFor(() => Stored(id)?.Sent != null, 40), Stored(id)?.ReturnMessage);
-            Assert.Equal(2, Stored(id).StatusID);
-            return Stored(id);
+            OutgoingMessage stored = null;
+            Assert.True(Support.WaitFor(() => (stored = Stored(id))?.Sent != null, 40), stored?.ReturnMessage);
+            Assert.Equal(2, stored.StatusID);
+            return stored;
         }
 
         /// <summary>
