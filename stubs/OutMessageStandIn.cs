@@ -23,15 +23,21 @@ namespace Stubs
         {
             if (!File.Exists(file))
                 return new OutMessageStore();
-            using (var stream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            using (var stream = File.OpenRead(file))
                 return (OutMessageStore)new DataContractSerializer(typeof(OutMessageStore)).ReadObject(stream);
         }
 
         public void Save(string file)
         {
-            // Others may read the file meanwhile.
-            using (var stream = new FileStream(file, FileMode.Create, FileAccess.Write, FileShare.Read))
+            // Written whole beside the file, then put in its place, so that a reader meanwhile gets
+            // either the old file or the new one, never part of each.
+            var written = file + ".new";
+            using (var stream = File.Create(written))
                 new DataContractSerializer(typeof(OutMessageStore)).WriteObject(stream, this);
+            if (File.Exists(file))
+                File.Replace(written, file, null);
+            else
+                File.Move(written, file);
         }
     }
 

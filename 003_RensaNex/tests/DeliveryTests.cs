@@ -58,9 +58,7 @@ namespace RensaNex.Tests
             {
                 return OutMessageStore.Load(Path.Combine(_received, "OutMessages.xml")).Messages.Single(m => m.ID == id);
             }
-            // A read while the stand-in rewrites the file fails; under Mono the serializer's
-            // reflection may wrap that failure in a TargetInvocationException.
-            catch (Exception ex) when (ex is IOException || ex is System.Xml.XmlException || ex is System.Runtime.Serialization.SerializationException || ex is System.Reflection.TargetInvocationException)
+            catch (Exception ex) when (ex is IOException || ex is System.Runtime.Serialization.SerializationException)
             {
                 return null;
             }
