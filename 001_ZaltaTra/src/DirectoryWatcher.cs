@@ -187,13 +187,13 @@ namespace ZaltaTra
         /// <param name="retryCount"></param>
         /// <param name="retrySleep"></param>
         /// <returns></returns>
-        private static DirectoryWatcher CreateDirectoryWatcher(string path, string url, string uploadType, string retryCount, string retrySleep, string delAge, string archivePath, string archAge, string logFile, string triggerOnChange, string emailTriggers,string emailaddresses,string noFileAlertTime)
+        private static DirectoryWatcher CreateDirectoryWatcher(string path, string url, string uploadType, string retryCount, string retrySleep, string delAge, string archivePath, string archAge, string logFile, string deleteOnUpload, string emailTriggers,string emailaddresses,string noFileAlertTime)
         {
             // Returns null when the folder does not exist, so callers must check the result before
             // use.
             if (System.IO.Directory.Exists(path))
             {
-                return new DirectoryWatcher(path, url, uploadType, retryCount, retrySleep, delAge, archivePath, archAge, logFile, triggerOnChange, emailTriggers,emailaddresses,noFileAlertTime);
+                return new DirectoryWatcher(path, url, uploadType, retryCount, retrySleep, delAge, archivePath, archAge, logFile, deleteOnUpload, emailTriggers,emailaddresses,noFileAlertTime);
             }
             else
             {
@@ -441,9 +441,9 @@ namespace ZaltaTra
                             {
                                 System.IO.Directory.CreateDirectory(this.Path + "\\Failed");
                             }
-                            string file1 = e.Name + "." + DateTime.Now.ToString("yyyyMMddHHmmss") + ".failed";
-                            WriteToLogFile(string.Format("Moving to failed folder and renaming to {0} ", file1));
-                            System.IO.File.Move(e.FullPath, this.Path + "\\Failed\\" + file1);
+                            string failedFileName = e.Name + "." + DateTime.Now.ToString("yyyyMMddHHmmss") + ".failed";
+                            WriteToLogFile(string.Format("Moving to failed folder and renaming to {0} ", failedFileName));
+                            System.IO.File.Move(e.FullPath, this.Path + "\\Failed\\" + failedFileName);
                         }
                         
                     }
@@ -724,12 +724,11 @@ namespace ZaltaTra
             {
                 try
                 {
-                    string logMessage = message;
-                    File.AppendAllLines(this.LogFileName, new string[] { string.Format("{0}-{1}", DateTime.Now.ToString("yyyyMMdd HHmmss"), logMessage) });
+                    File.AppendAllLines(this.LogFileName, new string[] { string.Format("{0}-{1}", DateTime.Now.ToString("yyyyMMdd HHmmss"), message) });
                 }
-                catch (Exception ex1)
+                catch (Exception ex)
                 {
-                    EventLog.WriteEntry("FileForwarderService", "ExceptionThrown trying to write to log file:" + this.LogFileName + "\r\n" + ex1.Message + ex1.StackTrace, EventLogEntryType.Error);
+                    EventLog.WriteEntry("FileForwarderService", "ExceptionThrown trying to write to log file:" + this.LogFileName + "\r\n" + ex.Message + ex.StackTrace, EventLogEntryType.Error);
                 }
             }
         }
@@ -751,7 +750,7 @@ namespace ZaltaTra
                     }
                     catch (Exception ex)
                     {
-                        EventLog.WriteEntry("FileForwarderService", "ExceptionThrown trying to send email to " + string.Join(", ", new string[] { this.EmailAddresses }) + "\r\n" + ex.Message + ex.StackTrace, EventLogEntryType.Error);
+                        EventLog.WriteEntry("FileForwarderService", "ExceptionThrown trying to send email to " + this.EmailAddresses + "\r\n" + ex.Message + ex.StackTrace, EventLogEntryType.Error);
                     }
                 }
             }

@@ -33,12 +33,12 @@ namespace ZaltaTra
                 AddWatcher(dir);
             }
             Timer = new Timer(60 * 1000);
-            Timer.Elapsed += _timer_Elapsed;
+            Timer.Elapsed += Timer_Elapsed;
             Timer.AutoReset = true;
             Timer.Start();
         }
 
-        private void _timer_Elapsed(object sender, ElapsedEventArgs e)
+        private void Timer_Elapsed(object sender, ElapsedEventArgs e)
         {
             lock (Watchers)
             {
