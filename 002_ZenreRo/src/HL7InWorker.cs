@@ -79,10 +79,10 @@ namespace ZenreRo
 
                     var readBuffer = new byte[memoStream.Length];
                     memoStream.Read(readBuffer, 0, (int)memoStream.Length);
-                    var demoOutStr = Encoding.ASCII.GetString(readBuffer);
-                    if (demoOutStr.StartsWith("MSH"))
+                    var messageText = Encoding.ASCII.GetString(readBuffer);
+                    if (messageText.StartsWith("MSH"))
                     {
-                        var hl7 = ProcessMessage(demoOutStr);
+                        var hl7 = ProcessMessage(messageText);
                         if (ConfigurationManager.AppSettings["SendACK"] != "false")
                         {
                             var ackMessage = hl7.CreateAck();
@@ -101,23 +101,23 @@ namespace ZenreRo
             Disconnected?.Invoke(this, new EventArgs());
         }
 
-        public HL7 ProcessMessage(string demoOutStr)
+        public HL7 ProcessMessage(string messageText)
         {
             var hl7 = new HL7();
             string facilityCode = null;
             try
             {
-                if (hl7.Import(demoOutStr))
+                if (hl7.Import(messageText))
                 {
                     facilityCode = _hl7Listener.CodeFieldSequence == 0 ? "" : hl7.Get("MSH", _hl7Listener.CodeFieldSequence);
                     var connections = ConfigurationManager.AppSettings["facilityMappings"];
                     var subCodeValue = ConfigurationManager.AppSettings["subCodeValue"];
                     var subCodeSegment = ConfigurationManager.AppSettings["subCodeSegment"];
                     var subCodeFieldSequence = ConfigurationManager.AppSettings["subCodeFieldSequence"];
-                    string[] _subCodeSegment = null;
+                    string[] subCodeSegmentParts = null;
                     if (!string.IsNullOrEmpty(subCodeSegment))
                     {
-                        _subCodeSegment = subCodeSegment.Split('|');
+                        subCodeSegmentParts = subCodeSegment.Split('|');
                     }
 
                     List<ConnectionMap> hl7ConnectionMaps = new List<ConnectionMap>();
@@ -126,49 +126,47 @@ namespace ZenreRo
                         string url = c;
                         string fc = "*";
                         if (c.Contains('|')){
-                            var x = c.Split('|');
-                            url = x[1];
-                            fc = x[0].Trim();
+                            var codeAndUrl = c.Split('|');
+                            url = codeAndUrl[1];
+                            fc = codeAndUrl[0].Trim();
                         }
-                        string _subCodeValue = string.Empty;
-                        string _subCodeFieldSequence = string.Empty;
-                        string _subCodeSeg = string.Empty;
-                        if (_subCodeSegment != null){
-                            var subCodeSegmentCount = _subCodeSegment.Count();
-                            if (subCodeSegmentCount > 1 && _subCodeSegment[0].ToLower() == fc.ToLower()){
-                                _subCodeValue = subCodeValue;
-                                _subCodeFieldSequence = subCodeFieldSequence;
-                                _subCodeSeg = _subCodeSegment[1];
+                        string mapSubCodeValue = string.Empty;
+                        string mapSubCodeFieldSequence = string.Empty;
+                        string mapSubCodeSegment = string.Empty;
+                        if (subCodeSegmentParts != null){
+                            var subCodeSegmentCount = subCodeSegmentParts.Count();
+                            if (subCodeSegmentCount > 1 && subCodeSegmentParts[0].ToLower() == fc.ToLower()){
+                                mapSubCodeValue = subCodeValue;
+                                mapSubCodeFieldSequence = subCodeFieldSequence;
+                                mapSubCodeSegment = subCodeSegmentParts[1];
                             }
                             else if (subCodeSegmentCount == 1){
-                                _subCodeValue = subCodeValue;
-                                _subCodeFieldSequence = subCodeFieldSequence;
-                                _subCodeSeg = _subCodeSegment[0];
+                                mapSubCodeValue = subCodeValue;
+                                mapSubCodeFieldSequence = subCodeFieldSequence;
+                                mapSubCodeSegment = subCodeSegmentParts[0];
                             }
                         }
                        
-                        hl7ConnectionMaps.Add(new ConnectionMap(fc, url, _subCodeValue, _subCodeSeg, _subCodeFieldSequence));
+                        hl7ConnectionMaps.Add(new ConnectionMap(fc, url, mapSubCodeValue, mapSubCodeSegment, mapSubCodeFieldSequence));
                     }
 
                     var isSubCodeFacility = false;
-                    if (_subCodeSegment != null && _subCodeSegment.Count() > 1 && hl7ConnectionMaps.Any(h => h.Code.ToLower() == _subCodeSegment[0].ToLower()))
+                    if (subCodeSegmentParts != null && subCodeSegmentParts.Count() > 1 && hl7ConnectionMaps.Any(h => h.Code.ToLower() == subCodeSegmentParts[0].ToLower()))
                     {
                         if (!string.IsNullOrEmpty(subCodeFieldSequence) && !string.IsNullOrEmpty(subCodeValue))
                         {
-                            string valueToCompareInHL7 = string.Empty; ;
-                            var segmentType = _subCodeSegment[1];
-                            valueToCompareInHL7 = GetMatchingSegmentValueFor(hl7, subCodeFieldSequence, segmentType);
+                            var segmentType = subCodeSegmentParts[1];
+                            var valueToCompareInHL7 = GetMatchingSegmentValueFor(hl7, subCodeFieldSequence, segmentType);
                             if(!string.IsNullOrEmpty(valueToCompareInHL7) &&  subCodeValue.Split(',').Any(v => v.ToLower() == valueToCompareInHL7.ToLower()))
                             {
                                 isSubCodeFacility = true;
-                                hl7ConnectionMaps = hl7ConnectionMaps.Where(h => h.Code.ToLower() == _subCodeSegment[0].ToLower()).ToList();
+                                hl7ConnectionMaps = hl7ConnectionMaps.Where(h => h.Code.ToLower() == subCodeSegmentParts[0].ToLower()).ToList();
                             }
                         }
-                    }else if(_subCodeSegment != null && _subCodeSegment.Count()== 1 && !string.IsNullOrEmpty(subCodeFieldSequence) && !string.IsNullOrEmpty(subCodeValue))
+                    }else if(subCodeSegmentParts != null && subCodeSegmentParts.Count()== 1 && !string.IsNullOrEmpty(subCodeFieldSequence) && !string.IsNullOrEmpty(subCodeValue))
                     {
-                        string valueToCompareInHL7 = string.Empty;
-                        var segmentType = _subCodeSegment[0];
-                        valueToCompareInHL7 = GetMatchingSegmentValueFor(hl7, subCodeFieldSequence, segmentType).Trim();
+                        var segmentType = subCodeSegmentParts[0];
+                        var valueToCompareInHL7 = GetMatchingSegmentValueFor(hl7, subCodeFieldSequence, segmentType).Trim();
                         if (!string.IsNullOrEmpty(valueToCompareInHL7))
                         {
                             var splitsubCodes = subCodeValue.Split(',');
@@ -191,11 +189,11 @@ namespace ZenreRo
                     }
                     if (hl7ConnectionMaps.Any())
                     {
-                        SendMsgToFacility(demoOutStr, hl7, facilityCode, hl7ConnectionMaps);
+                        SendMsgToFacility(messageText, hl7, facilityCode, hl7ConnectionMaps);
                     }
                     else if (_client != null)
                     {
-                        _hl7Listener.WriteDeadLetter(DateTime.Now, hl7.MessageType, _client.Client.RemoteEndPoint.ToString(), hl7.Get("MSH", 9), facilityCode, _hl7Listener.Port, demoOutStr);
+                        _hl7Listener.WriteDeadLetter(DateTime.Now, hl7.MessageType, _client.Client.RemoteEndPoint.ToString(), hl7.Get("MSH", 9), facilityCode, _hl7Listener.Port, messageText);
                     }
                 }
             }
@@ -203,7 +201,7 @@ namespace ZenreRo
                 _hl7Listener.WriteEntry(ex.Message + ex.StackTrace, System.Diagnostics.EventLogEntryType.Error);
                 if (_client != null)
                 {
-                    _hl7Listener.WriteDeadLetter(DateTime.Now, hl7.MessageType, _client.Client.RemoteEndPoint.ToString(), hl7.Get("MSH", 9), facilityCode, _hl7Listener.Port, demoOutStr, ex);
+                    _hl7Listener.WriteDeadLetter(DateTime.Now, hl7.MessageType, _client.Client.RemoteEndPoint.ToString(), hl7.Get("MSH", 9), facilityCode, _hl7Listener.Port, messageText, ex);
                 }
             }
             return hl7;
@@ -228,25 +226,25 @@ namespace ZenreRo
             return valueToCompareInHL7;
         }
 
-        private void SendMsgToFacility(string demoOutStr, HL7 hl7, string facilityCode, List<ConnectionMap> hl7ConnectionMaps)
+        private void SendMsgToFacility(string messageText, HL7 hl7, string facilityCode, List<ConnectionMap> hl7ConnectionMaps)
         {
-            foreach (var serviceUrl in hl7ConnectionMaps)
+            foreach (var connectionMap in hl7ConnectionMaps)
             {
-                if (!string.IsNullOrWhiteSpace(serviceUrl.Url))
+                if (!string.IsNullOrWhiteSpace(connectionMap.Url))
                 {
                     InterfaceClient pushHl7ToEmr = null;
                     try
                     {
                         pushHl7ToEmr = new InterfaceClient();
-                        pushHl7ToEmr.Endpoint.Address = new EndpointAddress(serviceUrl.Url);
-                        pushHl7ToEmr.HL7MessageUpload(new[] { demoOutStr });
+                        pushHl7ToEmr.Endpoint.Address = new EndpointAddress(connectionMap.Url);
+                        pushHl7ToEmr.HL7MessageUpload(new[] { messageText });
                     }
                     catch (Exception ex)
                     {
                         if (_client != null)
                         {
                             _hl7Listener.WriteEntry(ex.Message + ex.StackTrace, System.Diagnostics.EventLogEntryType.Error);
-                            _hl7Listener.WriteDeadLetter(DateTime.Now, hl7.MessageType, _client.Client.RemoteEndPoint.ToString(), hl7.Get("MSH", 9), facilityCode, _hl7Listener.Port, demoOutStr, ex);
+                            _hl7Listener.WriteDeadLetter(DateTime.Now, hl7.MessageType, _client.Client.RemoteEndPoint.ToString(), hl7.Get("MSH", 9), facilityCode, _hl7Listener.Port, messageText, ex);
                         }
                     }
                     finally{

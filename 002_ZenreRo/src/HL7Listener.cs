@@ -77,11 +77,11 @@ namespace ZenreRo
 
                     var hl7In = new HL7InWorker(client, this);
                     hl7In.Disconnected += worker_Disconnected;
-                    var listenerThread = new Thread(hl7In.Connected);
+                    var workerThread = new Thread(hl7In.Connected);
                     // Held until the worker is added, so that its removal cannot come first.
                     lock (_workersLock)
                     {
-                        listenerThread.Start();
+                        workerThread.Start();
                         Workers.Add(hl7In);
                     }
                 }

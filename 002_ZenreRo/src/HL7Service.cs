@@ -25,7 +25,7 @@ namespace ZenreRo
         {
             Hl7Listeners = new Dictionary<int, HL7Listener>();
             Timer = new Timer(5 * 60 * 1000);
-            Timer.Elapsed += _timer_Elapsed;
+            Timer.Elapsed += Timer_Elapsed;
             Timer.AutoReset = true;
             Timer.Start();
             lock (Hl7Listeners)
@@ -34,7 +34,7 @@ namespace ZenreRo
             }
         }
 
-        private void _timer_Elapsed(object sender, ElapsedEventArgs e)
+        private void Timer_Elapsed(object sender, ElapsedEventArgs e)
         {
             lock (Hl7Listeners)
             {

@@ -11,9 +11,9 @@ namespace ZenreRo
         {
             if (System.Environment.UserInteractive)
             {
-                var servicesToRun = new HL7Service();
-                servicesToRun.TestStartupAndStop(args);
-}
+                var service = new HL7Service();
+                service.TestStartupAndStop(args);
+            }
             else
             {
                 var servicesToRun = new ServiceBase[]
