@@ -9,7 +9,7 @@ namespace ZaltaTra.Tests
 {
     public class WatcherTests : IDisposable
     {
-        private const string Url = "http://127.0.0.1:8701/Interface";
+        private const string Url = Stubs.Program.InterfaceAddress;
         private readonly string _received = Support.NewFolder();
         private readonly string _root = Support.NewFolder();
         private readonly string _events = Support.NewEventLog();

@@ -13,7 +13,7 @@ namespace ZenreRo.Tests
 {
     public class ListenerTests : IDisposable
     {
-        private const string Url = "http://127.0.0.1:8701/Interface";
+        private const string Url = Stubs.Program.InterfaceAddress;
         private readonly string _received = Support.NewFolder();
         private readonly string _logs = Support.NewFolder();
         private readonly IDisposable _stubs;
