@@ -17,7 +17,7 @@ namespace RensaNex
     {
         private string _connectionString;
         private string _domainName;
-        private HL7 hl7Client;
+        private HL7 _hl7Client;
 
         /// <summary>
         /// Entries are written when level &lt;= this value: 0 is errors, 1 is sent messages, 2 is
@@ -30,10 +30,10 @@ namespace RensaNex
         /// Each call builds a fresh worker, so the failed-destination lists and the HL7 client last
         /// for a single run only.
         /// </summary>
-        public static void Run(string connStr, string domName, CancellationToken cancelationToken)
+        public static void Run(string connStr, string domName, CancellationToken cancellationToken)
         {
-            var me = new OutMessageWorker(connStr, domName);
-            me.Run(cancelationToken);
+            var worker = new OutMessageWorker(connStr, domName);
+            worker.Run(cancellationToken);
         }
 
         private OutMessageWorker(string connStr, string domName)
@@ -73,7 +73,7 @@ namespace RensaNex
         /// Pending means Sent is null and StatusID is not 0, oldest Created first. Only IDs are
         /// returned, and each message is fetched again just before it is sent.
         /// </summary>
-        private static int[] GetPendingMessage(EMRDataContext dc)
+        private static int[] GetPendingMessageIDs(EMRDataContext dc)
         {
             if (dc == null)
             {
@@ -176,13 +176,11 @@ namespace RensaNex
                 if (cancellationToken.IsCancellationRequested)
                     cancellationToken.ThrowIfCancellationRequested();
 
-                var pending = GetPendingMessage(dc);
+                var pending = GetPendingMessageIDs(dc);
 
                 Log($"{pending.Count()} OutMessages to Process", 2);
-                int msgs = 0;
                 foreach (int id in pending)
                 {
-                    msgs++;
                     if (cancellationToken.IsCancellationRequested)
                         cancellationToken.ThrowIfCancellationRequested();
 
@@ -333,15 +331,11 @@ namespace RensaNex
                         // is sent.
                         if (raw == null || raw.Length == 0)
                         {
-                            bool ret = FTP.FtpUpload(dest.Method, dest.Server, dest.Port, dest.UserName, dest.Password, newFileName, msgText, out error);
-                            returnMsg = error;
-                            return ret;
+                            return FTP.FtpUpload(dest.Method, dest.Server, dest.Port, dest.UserName, dest.Password, newFileName, msgText, out returnMsg);
                         }
                         else
                         {
-                            bool ret = FTP.FtpUpload(dest.Method, dest.Server, dest.Port, dest.UserName, dest.Password, newFileName, raw, out error);
-                            returnMsg = error;
-                            return ret;
+                            return FTP.FtpUpload(dest.Method, dest.Server, dest.Port, dest.UserName, dest.Password, newFileName, raw, out returnMsg);
                         }
 
                     // The full target is Server\Folder\path\filename.
@@ -378,28 +372,20 @@ namespace RensaNex
                             // are set. Otherwise the service account's own access applies.
                             if (!string.IsNullOrEmpty(dest.UserName) && !string.IsNullOrEmpty(dest.Password))
                             {
-                                bool ret = SharedDriveFileTransfer.Send(newFileName, msgText, out error, dest.Server, dest.UserName, dest.Password);
-                                returnMsg = error;
-                                return ret;
+                                return SharedDriveFileTransfer.Send(newFileName, msgText, out returnMsg, dest.Server, dest.UserName, dest.Password);
                             }
                             else
                             {
-                                bool ret = SharedDriveFileTransfer.Send(newFileName, msgText, out error);
-                                returnMsg = error;
-                                return ret;
+                                return SharedDriveFileTransfer.Send(newFileName, msgText, out returnMsg);
                             }
                         }
                         else if (!string.IsNullOrEmpty(dest.UserName) && !string.IsNullOrEmpty(dest.Password))
                         {
-                            bool ret = SharedDriveFileTransfer.Send(newFileName, raw, out error, dest.Server, dest.UserName, dest.Password);
-                            returnMsg = error;
-                            return ret;
+                            return SharedDriveFileTransfer.Send(newFileName, raw, out returnMsg, dest.Server, dest.UserName, dest.Password);
                         }
                         else
                         {
-                            bool ret = SharedDriveFileTransfer.Send(newFileName, raw, out error);
-                            returnMsg = error;
-                            return ret;
+                            return SharedDriveFileTransfer.Send(newFileName, raw, out returnMsg);
                         }
                     case "hl7":
                     case "hl7lto":
@@ -414,13 +400,13 @@ namespace RensaNex
                         {
                             // Created on first use and reused for the remaining HL7 messages of
                             // this run.
-                            if (hl7Client == null)
-                                hl7Client = new HL7();
+                            if (_hl7Client == null)
+                                _hl7Client = new HL7();
 
                             // Any method longer than three characters, such as "hl7lto", waits for
                             // an acknowledgement. "hl7" and a null method do not.
                             bool ack = (dest.Method ?? "").Length > 3;
-                            return hl7Client.Send(messageID, msgText, dest.Server, dest.Port.Value, ack, out returnMsg);
+                            return _hl7Client.Send(messageID, msgText, dest.Server, dest.Port.Value, ack, out returnMsg);
                         }
                         else
                         {
@@ -556,7 +542,7 @@ namespace RensaNex
         /// </summary>
         private static bool? FileNameExists(OutboundDestination dest, string filename, out string error)
         {
-            string err = null;
+            error = null;
 
             bool? value = null;
 
@@ -568,14 +554,13 @@ namespace RensaNex
                 case "sftp":
                 case "ftps":
                 case "stupidftp":
-                    value = FTP.FileNameExists(dest.Method, dest.Server, dest.Port, dest.UserName, dest.Password, filename, out err);
+                    value = FTP.FileNameExists(dest.Method, dest.Server, dest.Port, dest.UserName, dest.Password, filename, out error);
                     break;
                 case "sharedfolder":
-                    value = SharedDriveFileTransfer.FileNameExists(filename, dest.Server, dest.UserName, dest.Password, out err);
+                    value = SharedDriveFileTransfer.FileNameExists(filename, dest.Server, dest.UserName, dest.Password, out error);
                     break;
 
             }
-            error = err;
             return value;
         }
 
@@ -636,7 +621,7 @@ namespace RensaNex
                         {
                             //if called from web service
                             var include = System.Configuration.ConfigurationManager.AppSettings["plexusintraopoutboundHL7-IncludePath"];
-                            includePath = (include == "True" || include == "true") ? true : false;
+                            includePath = include == "True" || include == "true";
                         }
 
                         if (includePath)

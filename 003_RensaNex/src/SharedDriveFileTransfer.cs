@@ -12,11 +12,8 @@ namespace RensaNex
         /// <param name="pathAndFileName">Full network path to file</param>
         public static bool Send(string pathAndFileName, string text, out string resultString, string server, string username, string password)
         {
-            string resultStr;
             // Encoding.ASCII turns every non-ASCII character into '?'.
-            bool ret = Send(pathAndFileName, Encoding.ASCII.GetBytes(text), out resultStr, server, username, password);
-            resultString = resultStr;
-            return ret;
+            return Send(pathAndFileName, Encoding.ASCII.GetBytes(text), out resultString, server, username, password);
         }
 
         /// <param name="pathAndFileName">Full network path to file</param>
@@ -35,10 +32,7 @@ namespace RensaNex
             // the write.
             using (NetworkShareAccesser.Access(server.Trim('\\'), domain, userName, password))
             {
-                string resultStr;
-                bool result = Send(pathAndFileName, bytes, out resultStr);
-                resultString = resultStr;
-                return result;
+                return Send(pathAndFileName, bytes, out resultString);
             }
         }
 
@@ -70,10 +64,7 @@ namespace RensaNex
 
         public static bool Send(string pathAndFileName, string text, out string resultString)
         {
-            string resultStr;
-            bool ret = Send(pathAndFileName, Encoding.ASCII.GetBytes(text), out resultStr);
-            resultString = resultStr;
-            return ret;
+            return Send(pathAndFileName, Encoding.ASCII.GetBytes(text), out resultString);
         }
 
         public static bool Send(string pathAndFileName, byte[] bytes, out string resultString)
