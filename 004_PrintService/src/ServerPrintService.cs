@@ -15,7 +15,7 @@ namespace PrintService {
         private string []_ignorePrintersContaining;
         private static PrintServer.PrinterInfo _defaultPrinter = null;
         PrintServer.PrinterInfo[] _printerInfos = null;
-        private int REFRESH_TIME = 600000;
+        private int _refreshTime = 600000;
 
         public ServerPrintService() {
             ConfigureService();
@@ -36,7 +36,7 @@ namespace PrintService {
                     client = new PrintServer.PrintServiceClient();
 
                     if (_printerInfos == null)
-                        _printerInfos = getPrinters();
+                        _printerInfos = GetPrinters();
                     //STEP 1: download the print job from the server
                     do {
                         printJob = null;
@@ -90,9 +90,8 @@ namespace PrintService {
                     else if (client != null) {
                         client.Abort();
                     }
-                    client = null;
                 }
-                Thread.Sleep(REFRESH_TIME);
+                Thread.Sleep(_refreshTime);
             }
         }
 
@@ -217,22 +216,22 @@ namespace PrintService {
                 string ignoreprinters = ConfigurationManager.AppSettings["IgnorePrinters"];
                 string ignoreprinterscontaining = ConfigurationManager.AppSettings["IgnorePrintersContaining"];
 
-                if (Int32.TryParse(printqueuerefreshsec, out REFRESH_TIME)) {
-                    REFRESH_TIME = REFRESH_TIME * 1000;
+                if (Int32.TryParse(printqueuerefreshsec, out _refreshTime)) {
+                    _refreshTime = _refreshTime * 1000;
                 }
                 else {
-                    REFRESH_TIME = 600000;
+                    _refreshTime = 600000;
                 }
 
                 _ignorePrinters = (ignoreprinters ?? "").Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
                 _ignorePrintersContaining = (ignoreprinterscontaining ?? "").Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
             }
             catch {
-                REFRESH_TIME = 600000;
+                _refreshTime = 600000;
             }
         }
 
-        private PrintServer.PrinterInfo[] getPrinters() {
+        private PrintServer.PrinterInfo[] GetPrinters() {
             string printers = ConfigurationManager.AppSettings["Printers"];
             List<PrintServer.PrinterInfo> info = new List<PrintServer.PrinterInfo>();
             if (string.IsNullOrEmpty(printers)) {
